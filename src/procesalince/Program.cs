@@ -17,10 +17,10 @@ namespace procesalince
         {
             string logfileName;
 
-            if (args.Length == 0 | args.Length < 3)
+            if (args.Length == 0 | args.Length < 4)
             {
                 Console.WriteLine("Ingrese los parámetros de procesamiento, o no están todos");
-                Console.WriteLine("Uso: procesalince <string> <string> <string>");
+                Console.WriteLine("Uso: procesalince <string> <string> <string> <string>");
                 //log
                 logfileName = string.Format("log{0:yyyyMMdd}.txt", DateTime.Now);
                 using (StreamWriter sr2 = File.AppendText(logfileName))
