@@ -10,11 +10,12 @@ pgport=5433
 port=1433
 
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+pgbin() { ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1; }
 
 if [ "${1:-}" = stop ]; then
     [ -f "$run/proxy.pid" ] && kill "$(cat "$run/proxy.pid")" 2>/dev/null || true
     rm -f "$run/proxy.pid"
-    [ -d "$run/data" ] && su postgres -c "$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)/pg_ctl -D '$run/data' -m fast stop" >/dev/null 2>&1 || true
+    [ -d "$run/data" ] && su postgres -c "$(pgbin)/pg_ctl -D '$run/data' -m fast stop" >/dev/null 2>&1 || true
     exit 0
 fi
 
@@ -24,7 +25,7 @@ if [ -n "$missing" ]; then
     apt-get update >/dev/null
     DEBIAN_FRONTEND=noninteractive apt-get install -y $missing >/dev/null
 fi
-bin="$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)"
+bin="$(pgbin)"
 
 if [ ! -f "$run/data/PG_VERSION" ]; then
     mkdir -p "$run/data" && chown -R postgres:postgres "$run"

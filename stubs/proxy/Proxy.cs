@@ -35,7 +35,7 @@ static async Task Serve(TcpClient client, int pgPort)
                 byte[] body = await ReadExactly(c, BigEndian(head) - 4);
                 int code = body.Length >= 4 ? BigEndian(body) : 0;
                 if (code == 80877103 || code == 80877104) { await c.WriteAsync(new byte[] { (byte)'N' }); continue; }
-                await s.WriteAsync(head); await s.WriteAsync(body);
+                await s.WriteAsync(head.Concat(body).ToArray());
                 break;
             }
             var forth = Forward(c, s);
