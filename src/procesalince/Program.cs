@@ -451,7 +451,7 @@ namespace procesalince
             OdbcDataReader reader2 = cmd.ExecuteReader();
 
             //horario cambiante
-            if (reader2.HasRows)
+            if (reader2.Read())
             {
                 bool.TryParse(reader2["rotativo"].ToString(), out rotativo);
 
@@ -481,6 +481,8 @@ namespace procesalince
                 }
             }
             reader2.Close();
+            cmd.Dispose();
+            cn.Dispose();
 
             DateTime dividirfechaini = fechainicio;
 

@@ -20,16 +20,22 @@ public class ProcesaLinceTests
         Empleado(2);
         Timbradas(1, Lunes + " 0800", Lunes + " 1700", Martes + " 0800", Martes + " 1700");
         Timbradas(2, Lunes + " 0800", Lunes + " 1600");
+        // the first row saved fails once as a deadlock victim (in the stand-in's PostgreSQL), and calchoras tries again
+        Sql("drop sequence if exists deadlock; create sequence deadlock; create or replace function simula_deadlock() returns trigger language plpgsql as " +
+            "'begin if nextval(''deadlock'') = 1 then raise exception ''deadlock detected'' using errcode = ''40P01''; end if; return new; end'; " +
+            "drop trigger if exists simula_deadlock on tblresumen; create trigger simula_deadlock before insert on tblresumen for each row execute function simula_deadlock()");
 
         var (codigo, salida, _) = Procesar("*", Lunes, Martes, "10");
+        Sql("drop trigger simula_deadlock on tblresumen");
 
         Assert.True(codigo == 1, salida);
         Assert.Contains("Apellido1 Nombre1", salida);
         Assert.Contains("Apellido2 Nombre2", salida);
         Assert.Contains("Se realizó el procesamiento.", salida);
-        Assert.Equal(new[] { "1 2026-01-05 09:00:00 09:00:00 00:00:00", "1 2026-01-06 09:00:00 09:00:00 00:00:00",
-            "2 2026-01-05 08:00:00 08:00:00 01:00:00", "2 2026-01-06 00:00:00 00:00:00 00:00:00" },
-            Filas("select mpcodigo, fecha, totalhoras, horasnormales, horasfalta from tblresumen where fecha <= '2026-01-06' order by mpcodigo, fecha"));
+        Assert.Contains("Se produce en calchoras: ", salida);
+        Assert.Equal(new[] { "1 2026-01-05 09:00:00 09:00:00 09:00:00 00:00:00", "1 2026-01-06 09:00:00 09:00:00 09:00:00 00:00:00",
+            "2 2026-01-05 08:00:00 08:00:00 09:00:00 01:00:00", "2 2026-01-06 00:00:00 00:00:00 00:00:00 00:00:00" },
+            Filas("select mpcodigo, fecha, totalhoras, horasnormales, tiempoesperado, horasfalta from tblresumen where fecha <= '2026-01-06' order by mpcodigo, fecha"));
         Assert.Equal(new[] { "1 2026-01-05 2", "1 2026-01-06 2", "2 2026-01-05 2", "2 2026-01-06 0" },
             Filas("select mpcodigo, fecha, numtimbradas from tblresumen_gen where fecha <= '2026-01-06' order by mpcodigo, fecha"));
     }
@@ -64,6 +70,15 @@ public class ProcesaLinceTests
         Assert.DoesNotContain("Apellido1", salida);
         Assert.DoesNotContain("Apellido3", salida);
         Assert.Equal(new[] { "2" }, Filas("select distinct mpcodigo from tblresumen"));
+
+        // each employee processed gives its connection back: 40 of them never hold more than a few at once
+        for (int id = 4; id <= 43; id++) Empleado(id);
+        var proceso = Task.Run(() => Procesar("*", Lunes, Lunes, "100"));
+        int conexiones = 0;
+        while (!proceso.IsCompleted)
+            conexiones = Math.Max(conexiones, int.Parse(Fila("select count(*) from pg_stat_activity where usename = 'linceweb'")));
+        Assert.Contains("Apellido43 Nombre43", proceso.Result.salida);
+        Assert.InRange(conexiones, 1, 8);
     }
 
     [Fact]
@@ -198,11 +213,18 @@ public class ProcesaLinceTests
         Base();
         Empleado(1);
         Timbradas(1, Lunes + " 0809", Lunes + " 1700", Martes + " 0811", Martes + " 1700");
+        // employee 2: entries at 08:00, 11:00 and 14:00, back late from the second break only
+        Horario(2, "08:00", "17:00");
+        Grupo(2, 2);
+        Sql("update tblitemhorario set numerotimbradas = 6, salida1 = '10:00', entrada2 = '11:00', salida2 = '13:00', entrada3 = '14:00', salida3 = '17:00' where hocodigo = 2");
+        Empleado(2, grupo: 2);
+        Timbradas(2, Lunes + " 0800", Lunes + " 1000", Lunes + " 1100", Lunes + " 1300", Lunes + " 1430", Lunes + " 1700");
 
         Procesar("*", Lunes, Martes, "10");
 
         Assert.Equal("0 0 00:00:00", Resumen("hayatraso, numatrasos, tiempoatraso", 1));
         Assert.Equal("1 1 00:11:00", Resumen("hayatraso, numatrasos, tiempoatraso", 1, "2026-01-06"));
+        Assert.Equal("1 1 00:30:00 00:30:00", Resumen("hayatraso, numatrasos, tiempoatraso, tiempoatraso2", 2));
     }
 
     [Fact]
@@ -239,13 +261,18 @@ public class ProcesaLinceTests
         Base();
         Horario(4, "10:00", "19:00");
         Empleado(1);
+        Horario(2, "06:00", "14:00");
         Sql("insert into tblcalendariodiario (mpcodigo, fecha, hocodigo) values (1, '2026-01-05', 4)");
+        // on Wednesday a rotating entry of the calendar, newer than its fixed entry, prevails
+        Sql("insert into tblcalendario (id, mpcodigo, hocodigo, fechainicial, fechainiciald, fechafinald, autorizado) values (10, 1, 4, '1970-01-01', '2026-01-07', '2026-01-07', 1); " +
+            "insert into tblcalendario (id, mpcodigor, hocodigor, fechainicial, fechainiciald, fechafinald, autorizado) values (11, 1, 2, '1970-01-01', '2026-01-07', '2026-01-07', 1)");
         Timbradas(1, Lunes + " 1000", Lunes + " 1900", Martes + " 1000", Martes + " 1900");
 
         Procesar("*", Lunes, Martes, "10");
 
         Assert.Equal("4 0 09:00:00", Resumen("hocodigo, hayatraso, horasnormales", 1));
         Assert.Equal("1 1 02:00:00", Resumen("hocodigo, hayatraso, tiempoatraso", 1, "2026-01-06"));
+        Assert.Equal("2", Resumen("hocodigo", 1, "2026-01-07"));
     }
 
     [Fact]

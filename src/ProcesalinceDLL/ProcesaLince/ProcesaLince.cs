@@ -265,7 +265,7 @@ namespace procesalince
                         {
                             while (reader.Read())
                             {
-                                if((int)reader["hocodigor"] > ultimalinea) hocodigorcalendario = (int)reader["hocodigor"];                               
+                                if((int)reader["id"] > ultimalinea) hocodigorcalendario = (int)reader["hocodigor"];                               
                             }
                         }
                         else
@@ -984,6 +984,11 @@ namespace procesalince
             {
                 try
                 {
+                    //Cada intento empieza con los acumuladores en cero
+                    horastotalessignificativas = horasnormalespaga = horasnormales = horasnocturnas = horasnocturnashorario = TimeSpan.Parse("00:00");
+                    horassuplementarias = horasextraordinarias = horasfalta = tiempoatrasot = tiempoatrasot2 = TimeSpan.Parse("00:00");
+                    natrasos = 0;
+
                     //Comprueba que el terminal recoja fichadas sino da falta
                     if (tiempoesperado == tiempototaltrabajado1 || sextoturno(mpcodigo, fecha))
                     {
@@ -1687,7 +1692,7 @@ namespace procesalince
                                                     while (reader1.Read())
                                                     {
                                                         int c = 2;
-                                                        for (; i <= timbradashorario; i++)
+                                                        for (; c <= timbradashorario; c++)
                                                         {
                                                             DateTime entrada = fecha.Add(TimeSpan.Parse((string)reader1["entrada" + System.Convert.ToString(c)]));
                                                             DateTime entradacol = entrada.Add(toleranciaatraso);
