@@ -296,12 +296,12 @@ namespace procesalince
                                     int desde = (int)reader["desde"];
                                     int hasta = (int)reader["hasta"];
                                     int redondeo = (int)reader["redondeo"];
-                                    bool antes = (bool)reader["aplicahorasnormales"];
-                                    bool atrasos = (bool)reader["aplicahorasnocturnas"];
-                                    bool horasprogramadas = (bool)reader["aplicahorassuplementarias"];
-                                    bool horastrabajadas = (bool)reader["aplicahorasextraordinarias"];
+                                    bool aplicahorasnormales = (bool)reader["aplicahorasnormales"];
+                                    bool aplicahorasnocturnas = (bool)reader["aplicahorasnocturnas"];
+                                    bool aplicahorassuplementarias = (bool)reader["aplicahorassuplementarias"];
+                                    bool aplicahorasextraordinarias = (bool)reader["aplicahorasextraordinarias"];
 
-                                    if (antes)
+                                    if (aplicahorasnormales)
                                     {
                                         consulta = "update tblresumen set horasnormales = dateadd(minute, " + redondeo.ToString() + ", dateadd(minute,-datepart(minute, horasnormales), horasnormales))where fecha >= '" + startd.ToString("yyyy-MM-dd HH:mm:ss") + "' and fecha <= '" + endd.ToString("yyyy-MM-dd HH:mm:ss") + "' and datepart(minute, horasnormales) >= " + desde.ToString() + " and datepart(minute, horasnormales) <= " + hasta.ToString();
                                         
@@ -312,7 +312,7 @@ namespace procesalince
                                         cmd2.ExecuteNonQuery();
                                         cn2.Close();
                                     }
-                                    if (atrasos)
+                                    if (aplicahorasnocturnas)
                                     {
                                         consulta = "update tblresumen set horasnocturnas = dateadd(minute, " + redondeo.ToString() + ", dateadd(minute,-datepart(minute, horasnocturnas), horasnocturnas))where fecha >= '" + startd.ToString("yyyy-MM-dd HH:mm:ss") + "' and fecha <= '" + endd.ToString("yyyy-MM-dd HH:mm:ss") + "' and datepart(minute, horasnocturnas) >= " + desde.ToString() + " and datepart(minute, horasnocturnas) <= " + hasta.ToString();
                                         cn2.Open();
@@ -322,7 +322,7 @@ namespace procesalince
                                         cmd2.ExecuteNonQuery();
                                         cn2.Close();
                                     }
-                                    if (horasprogramadas)
+                                    if (aplicahorassuplementarias)
                                     {
                                         consulta = "update tblresumen set horassuplementarias = dateadd(minute, " + redondeo.ToString() + ", dateadd(minute,-datepart(minute, horassuplementarias), horassuplementarias))where fecha >= '" + startd.ToString("yyyy-MM-dd HH:mm:ss") + "' and fecha <= '" + endd.ToString("yyyy-MM-dd HH:mm:ss") + "' and datepart(minute, horassuplementarias) >= " + desde.ToString() + " and datepart(minute, horassuplementarias) <= " + hasta.ToString();
                                         cn2.Open();
@@ -332,7 +332,7 @@ namespace procesalince
                                         cmd2.ExecuteNonQuery();
                                         cn2.Close();
                                     }
-                                    if (horastrabajadas)
+                                    if (aplicahorasextraordinarias)
                                     {
                                         consulta = "update tblresumen set horasextraordinarias = dateadd(minute, " + redondeo.ToString() + ", dateadd(minute,-datepart(minute, horasextraordinarias), horasextraordinarias))where fecha >= '" + startd.ToString("yyyy-MM-dd HH:mm:ss") + "' and fecha <= '" + endd.ToString("yyyy-MM-dd HH:mm:ss") + "' and datepart(minute, horasextraordinarias) >= " + desde.ToString() + " and datepart(minute, horasextraordinarias) <= " + hasta.ToString();
                                         cn2.Open();
@@ -500,11 +500,7 @@ namespace procesalince
 
             while (dividirfechaini <= fechafinal)
             {
-                DateTime dividirfecha = dividirfechaini;
-                OdbcDataReader divreader = reader;
-                List<int> horarioDiv = horarioI;
-
-                procesa.generaregistro(divreader, dividirfecha, horarioDiv, tolatrasosint, fecaplihorrottxt, rotativo, registrosresumen);
+                procesa.generaregistro(reader, dividirfechaini, horarioI, tolatrasosint, fecaplihorrottxt, rotativo, registrosresumen);
 
                 dividirfechaini = dividirfechaini.AddDays(1);
                 p++;
