@@ -17,8 +17,8 @@ namespace procesalince
         {           
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
             Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
-            string r = global::procesalince.Properties.Settings.Default.linceConnectionString;
-            OdbcConnection connection1 = new OdbcConnection(r);
+            string connectionStr = procesalince.Properties.Settings.Default.linceConnectionString;
+            OdbcConnection connection1 = new OdbcConnection(connectionStr);
             OdbcCommand cmd1 = new OdbcCommand();
             OdbcDataReader reader;
             List<int> horarioRotativoList = new List<int>();
@@ -51,8 +51,8 @@ namespace procesalince
         {
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
             Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
-            string r = global::procesalince.Properties.Settings.Default.linceConnectionString;
-            OdbcConnection connection1 = new OdbcConnection(r);
+            string connectionStr = procesalince.Properties.Settings.Default.linceConnectionString;
+            OdbcConnection connection1 = new OdbcConnection(connectionStr);
             OdbcCommand cmd1 = new OdbcCommand();
             OdbcDataReader reader;
             List<int> horarioRotativoList = new List<int>();
@@ -87,8 +87,8 @@ namespace procesalince
 
         public bool sextoturno(int mpcodigo, DateTime fecha)
         {
-            string r = global::procesalince.Properties.Settings.Default.linceConnectionString;
-            OdbcConnection connection1 = new OdbcConnection(r);
+            string connectionStr = procesalince.Properties.Settings.Default.linceConnectionString;
+            OdbcConnection connection1 = new OdbcConnection(connectionStr);
             OdbcCommand cmd1 = new OdbcCommand();
             OdbcDataReader reader;
 
@@ -124,9 +124,9 @@ namespace procesalince
                        
             lock (threadLock)
             {
-                string r = global::procesalince.Properties.Settings.Default.linceConnectionString;
-                OdbcConnection connection1 = new OdbcConnection(r);
-                OdbcConnection connection2 = new OdbcConnection(r);
+                string connectionStr = procesalince.Properties.Settings.Default.linceConnectionString;
+                OdbcConnection connection1 = new OdbcConnection(connectionStr);
+                OdbcConnection connection2 = new OdbcConnection(connectionStr);
                 OdbcCommand cmd1 = new OdbcCommand();
                 OdbcCommand cmd2 = new OdbcCommand();
                 OdbcDataReader reader;
@@ -415,8 +415,8 @@ namespace procesalince
                             }
 
                             //Si salta la excepcion esperar hasta 5 segundos hasta el siguiente reintento
-                            Random params1 = new Random();
-                            System.Threading.Thread.Sleep(params1.Next(1000, 5000));
+                            Random rand = new Random();
+                            Thread.Sleep(rand.Next(1000, 5000));
                         }
                         else
                         {
@@ -446,10 +446,10 @@ namespace procesalince
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
             Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
 
-            String r = global::procesalince.Properties.Settings.Default.linceConnectionString;
-            OdbcConnection connection1 = new OdbcConnection(r);
-            OdbcConnection connection2 = new OdbcConnection(r);
-            OdbcConnection connection3 = new OdbcConnection(r);
+            string connectionStr = procesalince.Properties.Settings.Default.linceConnectionString;
+            OdbcConnection connection1 = new OdbcConnection(connectionStr);
+            OdbcConnection connection2 = new OdbcConnection(connectionStr);
+            OdbcConnection connection3 = new OdbcConnection(connectionStr);
             OdbcCommand cmd1 = new OdbcCommand();
             OdbcCommand cmd2 = new OdbcCommand();
             OdbcCommand cmd3 = new OdbcCommand();
@@ -883,8 +883,8 @@ namespace procesalince
                         }
 
                         //Si salta la excepcion esperar hasta 5 segundos hasta el siguiente reintento
-                        Random params1 = new Random();
-                        System.Threading.Thread.Sleep(params1.Next(1000, 5000));
+                        Random rand = new Random();
+                        Thread.Sleep(rand.Next(1000, 5000));
 
                     }
                     else
@@ -916,9 +916,9 @@ namespace procesalince
 
             int retorno = 0;
 
-            String r = global::procesalince.Properties.Settings.Default.linceConnectionString;
-            OdbcConnection connection1 = new OdbcConnection(r);
-            OdbcConnection connection2 = new OdbcConnection(r);
+            string connectionStr = procesalince.Properties.Settings.Default.linceConnectionString;
+            OdbcConnection connection1 = new OdbcConnection(connectionStr);
+            OdbcConnection connection2 = new OdbcConnection(connectionStr);
             OdbcCommand cmd1 = new OdbcCommand();
             OdbcCommand cmd2 = new OdbcCommand();
             OdbcDataReader reader1;
@@ -2392,8 +2392,8 @@ namespace procesalince
                         }
 
                         //Si salta la excepcion esperar hasta 5 segundos hasta el siguiente reintento
-                        Random param = new Random();
-                        System.Threading.Thread.Sleep(param.Next(1000, 5000));                        
+                        Random rand = new Random();
+                        Thread.Sleep(rand.Next(1000, 5000));                        
                     }
                     else    
                     {
