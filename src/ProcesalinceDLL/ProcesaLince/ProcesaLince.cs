@@ -753,7 +753,7 @@ namespace procesalince
                         int n = 0;
                         int numPermisos = 0;
                         int numAdicionales = 0;
-                        int numalioano = 0;
+                        int sabdomfer = 0;
                         string cadenaids = "";
                         bool isToggleTime = false;
                         DateTime tiempodesplazamiento1aux = new DateTime();
@@ -786,8 +786,7 @@ namespace procesalince
                                     }
                                     else
                                     {
-                                        TimeSpan t3 = horaimg - tiempodesplazamiento1aux;
-                                        tblresumen1.tiempojustificado = t3;
+                                        tblresumen1.tiempojustificado = horaimg - tiempodesplazamiento1aux;
                                         isToggleTime = false;
                                     }
                                 }
@@ -799,7 +798,7 @@ namespace procesalince
                         numPermisos = numPermisos / 2;
                         if (tiempoesperado == TimeSpan.Parse("00:00"))
                         {
-                            numalioano = 1;
+                            sabdomfer = 1;
                         }
 
                         connection2.Open();
@@ -818,13 +817,13 @@ namespace procesalince
                         tblresumen1.horafin = horafindt;
                         tblresumen1.numtimbradas = numtimbradas;
                         tblresumen1.semuestra = 1;
-                        tblresumen1.sabdomfer = numalioano;
+                        tblresumen1.sabdomfer = sabdomfer;
                         tblresumen1.is_active = 1;
 
                         cadena2 = "update tblresumen_gen set hocodigo = " + hocodigo + ", ihcodigo = " + ihcodigo + ", numtimbradaadicional = "
                                         + numAdicionales + ", numeropermisos = " + numPermisos + ", horainicio = '" + horainiciodt.ToString("yyyy-MM-dd HH:mm:ss")
                                         + "', horafin = '" + horafindt.ToString("yyyy-MM-dd HH:mm:ss") + "', numtimbradas = " + n + ", semuestra = 1"
-                                        + ", sabdomfer = " + numalioano + " where mpcodigo = " + mpcodigo + " and fecha = '" + fecha.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+                                        + ", sabdomfer = " + sabdomfer + " where mpcodigo = " + mpcodigo + " and fecha = '" + fecha.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
                         cmd2.CommandText = cadena2;
                         cmd2.CommandType = CommandType.Text;
@@ -834,10 +833,10 @@ namespace procesalince
                     }
                     else
                     {
-                        int const1 = 1;
+                        int semuestra = 1;
                         if (tiempoesperado == TimeSpan.Parse("00:00"))
                         {
-                            const1 = 0;
+                            semuestra = 0;
                         }
 
                         tblresumen1.hocodigo = hocodigo;
@@ -845,11 +844,11 @@ namespace procesalince
                         tblresumen1.horainicio = horainiciodt;
                         tblresumen1.horafin = horafindt;
                         tblresumen1.numtimbradas = 0;
-                        tblresumen1.semuestra = const1;
+                        tblresumen1.semuestra = semuestra;
                         tblresumen1.sabdomfer = hocodigo;
 
                         cadena2 = "update tblresumen_gen set hocodigo = " + hocodigo + ", ihcodigo = " + ihcodigo + ", horainicio = '" + horainiciodt.ToString("yyyy-MM-dd HH:mm:ss")
-                                        + "', horafin = '" + horafindt.ToString("yyyy-MM-dd HH:mm:ss") + "', numtimbradas = 0, semuestra = " + const1 + ", sabdomfer = 0"
+                                        + "', horafin = '" + horafindt.ToString("yyyy-MM-dd HH:mm:ss") + "', numtimbradas = 0, semuestra = " + semuestra + ", sabdomfer = 0"
                                         + " where mpcodigo = " + mpcodigo + " and fecha = '" + fecha.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
                         connection2.Open();
@@ -1283,12 +1282,11 @@ namespace procesalince
                             {
                                 DateTime horats, horatse;
 
-                                string fechaterminal = tblresumen1.getTerminal(i * 2);
-                                string fechaterminalanterior = tblresumen1.getTerminal(i * 2 - 1);
-                                if (fechaterminal == fechaterminalanterior)
+                                string terminal = tblresumen1.getTerminal(i * 2);
+                                string terminalanterior = tblresumen1.getTerminal(i * 2 - 1);
+                                if (terminal == terminalanterior)
                                 {
-                                    string const1 = tblresumen1.getTerminal(i * 2);
-                                    if (noTerminales.Contains(const1))
+                                    if (noTerminales.Contains(terminal))
                                         continue;
                                 }
                                 
