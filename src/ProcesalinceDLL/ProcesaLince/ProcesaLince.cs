@@ -2177,12 +2177,6 @@ namespace procesalince
                             esnovedad = true;
                         }
 
-                        int band1 = Convert.ToInt32(esnovedad);
-                        int band2 = Convert.ToInt32(esfalta);
-                        int band3 = Convert.ToInt32(marcaatraso);
-                        int band4 = Convert.ToInt32(hatrabajado);
-                        int band5 = Convert.ToInt32(justificaatraso);
-
                         //------------ Quitar colchon de entrada
                         if (quitacolentrada)
                         {
@@ -2344,8 +2338,8 @@ namespace procesalince
                             horasextraordinarias = TimeSpan.Parse("00:00");
                         }
 
-                        tblresumen1.tienenovedad = band1;
-                        tblresumen1.esfalta = band2 == 1;
+                        tblresumen1.tienenovedad = Convert.ToInt32(esnovedad);
+                        tblresumen1.esfalta = esfalta;
                         tblresumen1.totalhoras = horastotalessignificativas;
                         tblresumen1.tiempotrabajo = tiempotrabajo;
                         tblresumen1.tiempoesperado = horasnormalespaga;
@@ -2354,14 +2348,14 @@ namespace procesalince
                         tblresumen1.horasnocturnas = horasnocturnas;
                         tblresumen1.horassuplementarias = horassuplementarias;
                         tblresumen1.horasextraordinarias = horasextraordinarias;
-                        tblresumen1.hayatraso = band3;
+                        tblresumen1.hayatraso = Convert.ToInt32(marcaatraso);
                         tblresumen1.numatrasos = natrasos;
-                        tblresumen1.sejustificaatraso = band5;
+                        tblresumen1.sejustificaatraso = Convert.ToInt32(justificaatraso);
                         tblresumen1.tiempoatraso = tiempoatrasot;
                         tblresumen1.tiempoatraso1 = tiempoatrasot1;
                         tblresumen1.tiempoatraso2 = tiempoatrasot2;
                         tblresumen1.tiempojustificadoatraso = tiempojustificado;
-                        tblresumen1.sabdomfer = band4;
+                        tblresumen1.sabdomfer = Convert.ToInt32(hatrabajado);
                         tblresumen1.save(connection2, cmd2);
                         retorno = 1;
                     }
@@ -2422,8 +2416,8 @@ namespace procesalince
             // Get the line number from the stack frame
             var line = frame.GetFileLineNumber();
             String logMessage = exDead.ToString() + ". In line:" + line;
-            String loggerF = string.Format("log{0:yyyyMMdd}.txt", System.DateTime.Now);
-            using (StreamWriter w = File.AppendText(loggerF))
+            String logfileName = string.Format("log{0:yyyyMMdd}.txt", System.DateTime.Now);
+            using (StreamWriter w = File.AppendText(logfileName))
             {
                 Log(logMessage, w);
             }
