@@ -83,7 +83,7 @@ static class Lince
 
     public static (int codigo, string salida, string log) ProcesarSinDsn(params string[] args) => Procesar(true, args);
 
-    // runs the built program in a folder of its own; sinDsn points unixODBC at that empty folder
+    // runs the built program in a folder of its own, for two minutes at most; sinDsn points unixODBC at that empty folder
     static (int codigo, string salida, string log) Procesar(bool sinDsn, string[] args)
     {
         string dir = Directory.CreateTempSubdirectory("procesalince").FullName;
@@ -92,10 +92,11 @@ static class Lince
         foreach (string a in args) psi.ArgumentList.Add(a);
         if (sinDsn) psi.Environment["ODBCSYSINI"] = psi.Environment["ODBCINI"] = dir;
         using var p = Process.Start(psi);
-        string salida = p.StandardOutput.ReadToEnd();
+        var salida = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(TimeSpan.FromMinutes(2))) p.Kill(true);
         p.WaitForExit();
         string log = string.Join("", Directory.GetFiles(dir, "log*.txt").Select(File.ReadAllText));
         Directory.Delete(dir, true);
-        return (p.ExitCode, salida, log);
+        return (p.ExitCode, salida.Result, log);
     }
 }

@@ -38,6 +38,16 @@ public class ProcesaLinceTests
             Filas("select mpcodigo, fecha, totalhoras, horasnormales, tiempoesperado, horasfalta from tblresumen where fecha <= '2026-01-06' order by mpcodigo, fecha"));
         Assert.Equal(new[] { "1 2026-01-05 2", "1 2026-01-06 2", "2 2026-01-05 2", "2 2026-01-06 0" },
             Filas("select mpcodigo, fecha, numtimbradas from tblresumen_gen where fecha <= '2026-01-06' order by mpcodigo, fecha"));
+
+        // a deadlock on every attempt ends the run as failed once the retries are spent
+        Sql("create or replace function siempre_deadlock() returns trigger language plpgsql as " +
+            "'begin raise exception ''deadlock detected'' using errcode = ''40P01''; end'; " +
+            "create trigger siempre_deadlock before insert on tblresumen_gen for each row execute function siempre_deadlock()");
+        (codigo, salida, _) = Procesar("*", Lunes, Lunes, "10");
+        Sql("drop trigger siempre_deadlock on tblresumen_gen");
+
+        Assert.True(codigo == 0, salida);
+        Assert.DoesNotContain("Se realizó el procesamiento.", salida);
     }
 
     [Fact]
@@ -114,7 +124,8 @@ public class ProcesaLinceTests
     public void UnPermisoAutorizadoJustificaSuTiempo()
     {
         Base();
-        Sql("insert into tblconceptos (id, sigla, cargatimbradas) values (1, 'PER', 0)");
+        // concept 2 has no sigla
+        Sql("insert into tblconceptos (id, sigla, cargatimbradas) values (1, 'PER', 0), (2, NULL, 0)");
         Empleado(1);
         Timbradas(1, Lunes + " 0800", Lunes + " 1400");
         Sql("insert into tblpermisos (mpcodigo, cpcodigo, fechainicial, fechafinal, horainicial, horafinal, autorizado) " +

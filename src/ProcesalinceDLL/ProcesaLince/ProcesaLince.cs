@@ -175,7 +175,7 @@ namespace procesalince
                         {
                             while (reader.Read())
                             {
-                                bool esTerminal = reader["sigla"] != null;
+                                bool esTerminal = reader["sigla"] != DBNull.Value;
                                 bool CargaTimbradas = reader["cargatimbradas"] != DBNull.Value ? bool.Parse(reader["cargatimbradas"].ToString()) : false;
                                 if (esTerminal && !CargaTimbradas)
                                 {
@@ -196,6 +196,8 @@ namespace procesalince
                     catch (Exception terminalesE)
                     {
                         Console.WriteLine("Error en terminales " + terminalesE.Message);
+                        connection1.Dispose();
+                        throw;
                     }
 
                     try
@@ -401,7 +403,7 @@ namespace procesalince
                     {
                         Console.WriteLine(DeadlockE.StackTrace);
 
-                        if (DeadlockE.Message.ToLower().Contains("deadlock"))
+                        if (DeadlockE.Message.ToLower().Contains("deadlock") && --intentos > 0)
                         {
                             Console.WriteLine("Se produce en generaregistros: " + DeadlockE.Message);
                             if (connection1.State == ConnectionState.Open)
@@ -421,6 +423,8 @@ namespace procesalince
                         else
                         {
                             escribeerror(DeadlockE);
+                            connection1.Dispose();
+                            connection2.Dispose();
                             throw DeadlockE;
                         }
                     }
@@ -868,7 +872,7 @@ namespace procesalince
                 {                   
                     Console.WriteLine(DeadlockE.Message);
 
-                    if (DeadlockE.Message.ToLower().Contains("deadlock"))
+                    if (DeadlockE.Message.ToLower().Contains("deadlock") && --intentos > 0)
                     {
                         Console.WriteLine("Se produce en creahoras: " + DeadlockE.Message);
                         if (connection1.State == ConnectionState.Open)
@@ -889,6 +893,8 @@ namespace procesalince
                     else
                     {
                         escribeerror(DeadlockE);
+                        connection1.Dispose();
+                        connection2.Dispose();
                         throw DeadlockE;
                     }
                 }
@@ -2370,7 +2376,7 @@ namespace procesalince
                     Console.WriteLine(DeadlockE.Message);
                     Console.WriteLine(DeadlockE.StackTrace);
                     Console.WriteLine(cadena2);
-                    if (DeadlockE.Message.ToLower().Contains("deadlock") )
+                    if (DeadlockE.Message.ToLower().Contains("deadlock") && --intentos > 0)
                     {
                         Console.WriteLine("Se produce en calchoras: " + DeadlockE.Message);
                         if (connection1.State == ConnectionState.Open)
@@ -2390,6 +2396,8 @@ namespace procesalince
                     else    
                     {
                         escribeerror(DeadlockE);
+                        connection1.Dispose();
+                        connection2.Dispose();
                         throw DeadlockE;
                     }
                 }
